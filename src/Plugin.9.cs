@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
@@ -11,7 +12,7 @@ using PhotonHashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace SunMirror;
 
-[BepInPlugin(Id, "SunMirror", "0.1.11")]
+[BepInPlugin(Id, PluginInfo.Name, PluginInfo.Version)]
 public partial class Plugin : BaseUnityPlugin
 {
     /// <summary>
@@ -31,6 +32,14 @@ public partial class Plugin : BaseUnityPlugin
     /// excluded through a culling mask separately from the game's own layers.
     /// </summary>
     const int MirrorLayer = 31;
+    /// <summary>
+    /// Player property that marks a modded player, and the name prefix of the plugin's own objects.
+    /// </summary>
+    const string ModPlayerProp = "SunMirror";
+    /// <summary>
+    /// How far (metres) a rooted victim may drift before the stick anchor moves with it.
+    /// </summary>
+    const float RootAnchorMax = 2.5f;
     /// <summary>
     /// Scales glare by how directly the main camera faces the glare source: 0 when the view
     /// direction is at or below a cosine of 0.8 (about 37 degrees off), 1 at 0.96 (about 16
@@ -159,4 +168,16 @@ public partial class Plugin : BaseUnityPlugin
     /// Static cache of a sound instance, reused across scenes instead of being searched for again.
     /// </summary>
     static SFX_Instance _sfxCache;
+
+    ConfigEntry<float> _signalLightBright, _rootRepeat, _rootFallShake, _blindStatusAmount, _autoBlindRange;
+    ConfigEntry<string> _blindStatusType, _userIdSuffix;
+    ConfigEntry<bool> _autoBlind;
+    Character _autoBlindLast, _botAttacker;
+    GameObject _botDisc;
+    bool _botBlindsMe, _useKeyLogged;
+    int _glowStage;
+    float _lastSpotMissLog, _spotLitSmooth;
+    string _handshakeRegion, _markedRoom;
+    readonly Dictionary<int, float> _rootAt = new();
+    readonly Dictionary<int, Vector3> _rootAnchor = new();
 }
