@@ -71,10 +71,30 @@ public class ItemUIData
     public bool hasAltIcon;
 }
 
+// A held item sits in its holder's right hand, and its hold animation puts its parts (the hand
+// bones among them) back in their pose every frame.
 public class Item : MonoBehaviour
 {
     public ushort itemID;
     public ItemUIData UIData = new ItemUIData();
+    [System.NonSerialized] readonly List<(Transform t, Transform parent, Vector3 pos, Quaternion rot)> _pose = new List<(Transform, Transform, Vector3, Quaternion)>();
+
+    void Awake()
+    {
+        foreach (Transform t in GetComponentsInChildren<Transform>(true))
+            if (t != transform) _pose.Add((t, t.parent, t.localPosition, t.localRotation));
+    }
+
+    void Update()
+    {
+        Character holder = Character.AllCharacters.Find(c => c != null && c.data.currentItem == this);
+        if (holder == null) return;
+        Bodypart hand = holder.GetBodypart(BodypartType.Hand_R);
+        transform.position = hand != null ? hand.transform.position : holder.Center;
+        transform.rotation = Quaternion.LookRotation(holder.data.lookDirection);
+        foreach (var p in _pose)
+            if (p.t != null && p.t.parent == p.parent) { p.t.localPosition = p.pos; p.t.localRotation = p.rot; }
+    }
 }
 
 public class SFX_Settings

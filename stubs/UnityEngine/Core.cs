@@ -106,7 +106,8 @@ namespace UnityEngine
             AddComponentInternal(typeof(Transform));
         }
 
-        public Transform transform => (Transform)components[0];
+        Transform _transform;
+        public Transform transform => _transform ??= (Transform)components[0];
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
@@ -185,8 +186,12 @@ namespace UnityEngine
             return go;
         }
 
+        bool _destroying;
+
         internal override void DestroySelf()
         {
+            if (_destroying) return;
+            _destroying = true;
             foreach (Transform child in transform.children.ToArray()) child.gameObject.DestroySelf();
             foreach (var c in components.ToArray())
                 if (c is MonoBehaviour mb) mb.RunDestroy();
@@ -479,7 +484,7 @@ namespace UnityEngine
         {
             for (; t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsInitOnly || f.DeclaringType.Assembly == typeof(Object).Assembly) yield return f;
+                    if (!f.IsNotSerialized) yield return f;
         }
 
         static void FillFields(object src, object dst, Dictionary<object, object> map)
@@ -500,13 +505,20 @@ namespace UnityEngine
                 for (int i = 0; i < a.Length; i++) copy.SetValue(Remap(a.GetValue(i), map), i);
                 return copy;
             }
+            if (v is IList list && v.GetType().IsGenericType)
+            {
+                var copy = (IList)Activator.CreateInstance(v.GetType());
+                map[v] = copy;
+                foreach (object e in list) copy.Add(Remap(e, map));
+                return copy;
+            }
             if (v.GetType().Assembly != typeof(Object).Assembly) return v;
             return CopyFields(v, map, false);
         }
 
         static object CopyFields(object v, Dictionary<object, object> map, bool asset)
         {
-            object copy = asset ? Activator.CreateInstance(v.GetType(), true) : Activator.CreateInstance(v.GetType(), true);
+            object copy = Activator.CreateInstance(v.GetType(), true);
             map[v] = copy;
             for (Type t = v.GetType(); t != null && t != typeof(Object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
