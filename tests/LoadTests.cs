@@ -14,7 +14,7 @@ namespace SunMirror.Tests
             Assert.Contains("[Controls]", cfg);
             Assert.Contains("EquipKey = G", cfg);
             h.Frames(30);
-            Assert.True(h.Logged("held: 'Frisbee(Clone)'") || h.Logged("В руках: 'Frisbee' → зеркало да"));
+            Assert.True(h.Logged("held: 'Frisbee(Clone)'"));
         }
     }
 }
