@@ -197,6 +197,7 @@ namespace SunMirror
                 // Unsubscribed first so no camera callback fires while the objects below are being
                 // torn down.
                 Camera.onPreCull -= OnCamPreCull;
+                PhotonNetwork.NetworkingClient.OpResponseReceived -= OnPhotonOpResponse;
                 RestoreAllBlinds();
                 EmergencyUnstick();
                 // Sort order doesn't matter here, so the unsorted query skips that cost.
