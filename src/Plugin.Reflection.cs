@@ -309,7 +309,7 @@ public partial class Plugin
         else
         {
             HideSpot();
-            ClearTarget();
+            if (!_botBlindsMe) ClearTarget();
             // Clearing the spot keeps the signal off until a new spot is found.
             _spotHasPos = false;
         }
