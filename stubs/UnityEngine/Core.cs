@@ -338,7 +338,9 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float realtimeSinceStartup { get; internal set; }
+        // The engine reads a clock rather than summing frame times in a float.
+        internal static double realtime;
+        public static float realtimeSinceStartup => (float)realtime;
         public static int frameCount { get; internal set; }
     }
 
@@ -405,7 +407,7 @@ namespace UnityEngine
             Time.frameCount++;
             Time.deltaTime = Time.unscaledDeltaTime = dt;
             Time.time += dt;
-            Time.realtimeSinceStartup += dt;
+            Time.realtime += dt;
             InputSystem.Keyboard.current?.Latch();
             InputSystem.Mouse.current?.Latch();
 
@@ -440,7 +442,8 @@ namespace UnityEngine
             Behaviours.Clear();
             Resources.Clear();
             Camera.onPreCull = null;
-            Time.time = Time.deltaTime = Time.unscaledDeltaTime = Time.realtimeSinceStartup = 0f;
+            Time.time = Time.deltaTime = Time.unscaledDeltaTime = 0f;
+            Time.realtime = 0;
             Time.frameCount = 0;
             InputSystem.Keyboard.current = new InputSystem.Keyboard();
             InputSystem.Mouse.current = new InputSystem.Mouse();
