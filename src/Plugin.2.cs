@@ -246,8 +246,8 @@ namespace SunMirror
             for (int y = 0; y < 256; y++)
                 for (int x = 0; x < 256; x++) t.SetPixel(x, y, bg);
             // Signal mirror — big block letters
-            DrawText(t, "SIGNAL", 2, 150, new Color(0.88f, 0.88f, 0.9f, 1f));
-            DrawText(t, "MIRROR", 2, 110, new Color(0.88f, 0.88f, 0.9f, 1f));
+            DrawText(t, "SIGNAL", 1, 150, new Color(0.88f, 0.88f, 0.9f, 1f));
+            DrawText(t, "MIRROR", 1, 110, new Color(0.88f, 0.88f, 0.9f, 1f));
             t.Apply();
             _backTex = t;
             return t;
@@ -255,9 +255,9 @@ namespace SunMirror
         private static void DrawText(Texture2D t, string text, int scale, int baseY, Color col)
         {
             // Each glyph pixel becomes a square of scale*5 pixels, and each character advances 6
-            // cells, one more than the glyph width. At scale 2 a character is 60 px wide, so
-            // "SIGNAL" needs 360 px, x0 becomes -52, and the bounds check drops pixels outside the
-            // 256 px texture.
+            // cells, one more than the glyph width. At scale 1 a character is 30 px wide, so
+            // "SIGNAL" needs 180 px and x0 becomes 38; the bounds check drops pixels outside the
+            // texture.
             int totalW = text.Length * 6 * scale * 5;
             int x0 = (t.width - totalW) / 2;
             int cx = x0;
@@ -279,7 +279,7 @@ namespace SunMirror
                                 int px = cx + x * scale * 5 + sx;
                                 // Glyph rows run top to bottom while texture y grows upward, so
                                 // row 0 is drawn highest. A glyph is 7 * scale * 5 px tall, which
-                                // is 70 px at scale 2.
+                                // is 35 px at scale 1.
                                 int py = baseY + (6 - y) * scale * 5 + sy;
                                 if (px >= 0 && px < t.width && py >= 0 && py < t.height)
                                     t.SetPixel(px, py, col);
