@@ -213,7 +213,9 @@ namespace SunMirror.Example
             {
                 var d = new GameObject("Disc");
                 d.transform.SetParent(root.transform, false);
-                d.transform.localScale = new Vector3(0.25f, 0.03f, 0.25f);
+                // Its mirror face is its local Z, lying flat (facing up) in the hand until tilted.
+                d.transform.localRotation = Quaternion.Euler(-90f, 0f, 0f);
+                d.transform.localScale = new Vector3(0.25f, 0.25f, 0.03f);
                 d.AddComponent<MeshRenderer>().sharedMaterial = Lit("M_Frisbee", 0f, 0.4f);
             }
             foreach (string bone in new[] { "hand_l", "hand_r" })

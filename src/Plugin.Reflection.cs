@@ -308,7 +308,8 @@ public partial class Plugin
         }
         else
         {
-            HideSpot();
+            // The test stand's spot, placed in Update while it aims, stays up.
+            if (_testRig == null || !_rigAiming) HideSpot();
             ClearTarget();
             // Clearing the spot keeps the signal off until a new spot is found.
             _spotHasPos = false;
