@@ -42,7 +42,6 @@ namespace Photon.Realtime
     public static class OperationCode
     {
         public const byte JoinGame = 226;
-        public const byte CreateGame = 227;
     }
 
     public class AuthenticationValues

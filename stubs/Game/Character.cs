@@ -257,8 +257,6 @@ public class CharacterAfflictions : MonoBehaviour
     public void AddStatus(STATUSTYPE type, float amount, bool fromRPC = false) =>
         currentStatuses[(int)type] = Mathf.Clamp01(currentStatuses[(int)type] + amount);
 
-    public float GetCurrentStatus(STATUSTYPE type) => currentStatuses[(int)type];
-
     public void ClearAllStatus(bool excludeCurse = true, bool excludeShield = false)
     {
         for (int i = 0; i < currentStatuses.Length; i++)

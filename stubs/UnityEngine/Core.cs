@@ -47,7 +47,6 @@ namespace UnityEngine
             if (IsNull(obj)) return;
             obj.DestroySelf();
         }
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
 
         internal virtual void DestroySelf()
         {
@@ -284,7 +283,6 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopAllCoroutines() => coroutines.Clear();
     }
 
     public class ScriptableObject : Object
@@ -354,7 +352,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Application.Emit(message?.ToString(), LogType.Log);
-        public static void LogWarning(object message) => Application.Emit(message?.ToString(), LogType.Warning);
         public static void LogError(object message) => Application.Emit(message?.ToString(), LogType.Error);
         public static void LogException(Exception e) => Application.Emit(e.GetType().Name + ": " + e.Message + "\n" + e.StackTrace, LogType.Exception);
     }

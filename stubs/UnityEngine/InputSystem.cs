@@ -22,7 +22,6 @@ namespace UnityEngine.InputSystem
         internal bool now, before;
         public bool isPressed => now;
         public bool wasPressedThisFrame => now && !before;
-        public bool wasReleasedThisFrame => !now && before;
     }
 
     public sealed class KeyControl : ButtonControl { }

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine physics queries: Physics.Raycast and RaycastAll over the world's box,
 // sphere, capsule and mesh (taken as its box) colliders, honouring layer masks and triggers.
-// Bodies are not simulated: a Rigidbody keeps its velocity and the forces added to it.
+// Bodies are not simulated: a Rigidbody keeps the forces added to it.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -14,8 +14,6 @@ namespace UnityEngine
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
-        public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     public static class Physics
@@ -51,8 +49,6 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public Vector3 velocity { get; set; }
-        public bool isKinematic { get; set; }
         /// <summary>Every force added, kept for whoever reads it back.</summary>
         public readonly List<Vector3> forces = new List<Vector3>();
         public Vector3 position { get => transform.position; set => transform.position = value; }

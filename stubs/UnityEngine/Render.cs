@@ -185,7 +185,6 @@ namespace UnityEngine
         public Texture GetTexture(string n) => _props.TryGetValue(n, out object v) ? v as Texture : null;
         public void EnableKeyword(string k) => _keywords.Add(k);
         public void DisableKeyword(string k) => _keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
     }
 
     public class Texture : Object
@@ -266,7 +265,6 @@ namespace UnityEngine
         public float currentTime { get; private set; }
 
         public void SetBool(string n, bool v) => _bools[n] = v;
-        public bool GetBool(string n) => _bools.TryGetValue(n, out bool v) && v;
         public void Play(string stateName, int layer, float normalizedTime)
         {
             currentState = stateName;
@@ -280,7 +278,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
@@ -288,11 +285,6 @@ namespace UnityEngine
         public bool SetData(float[] data, int offsetSamples)
         {
             Array.Copy(data, 0, _data, offsetSamples * channels, Math.Min(data.Length, _data.Length - offsetSamples * channels));
-            return true;
-        }
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(_data, offsetSamples * channels, data, 0, Math.Min(data.Length, _data.Length - offsetSamples * channels));
             return true;
         }
     }

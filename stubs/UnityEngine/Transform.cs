@@ -53,12 +53,9 @@ namespace UnityEngine
             return new Vector3(Div(v.x, localScale.x), Div(v.y, localScale.y), Div(v.z, localScale.z));
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         static float Div(float a, float b) => Mathf.Abs(b) < 1e-8f ? 0f : a / b;
 
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             Vector3 pos = position, scale = lossyScale;
@@ -86,7 +83,6 @@ namespace UnityEngine
             return null;
         }
 
-        public void LookAt(Transform target) => LookAt(target.position);
         public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position, Vector3.up);
 
         public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self) =>
