@@ -454,7 +454,7 @@ namespace UnityEngine
         public static Object Clone(Object original, Transform parent)
         {
             GameObject srcGo = original as GameObject ?? (original as Component)?.gameObject;
-            if (srcGo == null) return (Object)CopyFields(original, new Dictionary<object, object>(), true);
+            if (srcGo == null) return (Object)CopyFields(original, new Dictionary<object, object>());
             var map = new Dictionary<object, object>();
             GameObject copy = CloneTree(srcGo, map);
             copy.name = srcGo.name + "(Clone)";
@@ -513,10 +513,10 @@ namespace UnityEngine
                 return copy;
             }
             if (v.GetType().Assembly != typeof(Object).Assembly) return v;
-            return CopyFields(v, map, false);
+            return CopyFields(v, map);
         }
 
-        static object CopyFields(object v, Dictionary<object, object> map, bool asset)
+        static object CopyFields(object v, Dictionary<object, object> map)
         {
             object copy = Activator.CreateInstance(v.GetType(), true);
             map[v] = copy;
