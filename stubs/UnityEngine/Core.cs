@@ -133,8 +133,6 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
             components.Add(c);
-            if (type.GetCustomAttributes(typeof(RequireComponent), true) is RequireComponent[] req)
-                foreach (var r in req) if (GetComponent(r.type) == null) AddComponent(r.type);
             return c;
         }
 
@@ -198,13 +196,6 @@ namespace UnityEngine
             transform.parent?.children.Remove(transform);
             base.DestroySelf();
         }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public readonly Type type;
-        public RequireComponent(Type type) { this.type = type; }
     }
 
     public class Component : Object

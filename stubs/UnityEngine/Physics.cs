@@ -92,8 +92,9 @@ namespace UnityEngine
         {
             Transform tr = transform;
             // Affine maps keep the ray parameter, so the slab test runs in local space.
-            Vector3 lo = tr.InverseTransformPoint(origin) - center;
-            Vector3 ld = tr.InverseTransformPoint(origin + dir) - tr.InverseTransformPoint(origin);
+            Vector3 localOrigin = tr.InverseTransformPoint(origin);
+            Vector3 lo = localOrigin - center;
+            Vector3 ld = tr.InverseTransformPoint(origin + dir) - localOrigin;
             Vector3 half = size * 0.5f;
             float tNear = float.NegativeInfinity, tFar = float.PositiveInfinity;
             int axis = -1; float sign = 0f;
