@@ -390,10 +390,9 @@ namespace SunMirror
             {
                 _fpsAccum += Time.unscaledDeltaTime; _fpsFrames++; diagStart = System.Diagnostics.Stopwatch.GetTimestamp();
             }
-            // Without a keyboard the rest of Update is skipped, including rig, reflection, reskin
-            // and glare updates, not only the key handling.
-            var cur = Keyboard.current; if (cur == null) return;
-            if (_debugKeys.Value) HandleDebugKeys(cur);
+            // Only the debug keys need a keyboard device.
+            var cur = Keyboard.current;
+            if (cur != null && _debugKeys.Value) HandleDebugKeys(cur);
             UpdateTestRig();
             UpdateReflectionProbe();
             UpdateRealMirror();

@@ -550,7 +550,8 @@ namespace SunMirror
             {
                 // Lifted 6 cm off the surface to avoid z-fighting.
                 _spotQuad.transform.position = point + normal * 0.06f;
-                _spotQuad.transform.rotation = Quaternion.FromToRotation(Vector3.forward, normal);
+                // A quad shows its -Z side, so forward is turned into the surface.
+                _spotQuad.transform.rotation = Quaternion.FromToRotation(Vector3.forward, -normal);
                 _spotQuad.transform.localScale = new Vector3(size, size, 1f);
                 MeshRenderer mr = _spotQuad.GetComponent<MeshRenderer>();
                 if (!_spotQuad.activeSelf) _spotQuad.SetActive(true);

@@ -184,8 +184,8 @@ namespace SunMirror
                 for (int x = 0; x < n; x++)
                     t.SetPixel(x, y, plate);
             Color txt = new Color(0.88f, 0.88f, 0.90f, 1f);
-            DrawText(t, "SIGNAL", 2, 150, txt);
-            DrawText(t, "MIRROR", 2, 110, txt);
+            DrawText(t, "SIGNAL", 1, 150, txt);
+            DrawText(t, "MIRROR", 1, 110, txt);
             t.Apply();
             _backTex = t;
             return t;
@@ -193,9 +193,9 @@ namespace SunMirror
         private static void DrawText(Texture2D t, string text, int scale, int baseY, Color col)
         {
             // Each glyph cell is 6 columns wide, 5 for the glyph and 1 for spacing, and every font
-            // pixel is drawn as a block of scale*5 texels. At scale 2 a cell is 60 texels, so
-            // "SIGNAL" is 360 texels wide; that is wider than the 256 texture, so x0 is -52 and
-            // the bounds check clips the edges.
+            // pixel is drawn as a block of scale*5 texels. At scale 1 a cell is 30 texels, so
+            // "SIGNAL" is 180 texels wide and x0 is 38; the bounds check drops texels outside the
+            // texture.
             int w = text.Length * 6 * scale * 5;
             int x0 = (t.width - w) / 2;
             int x = x0;

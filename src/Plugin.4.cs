@@ -17,15 +17,19 @@ namespace SunMirror
             // the caller must set it before the next TickBlind.
             BlindState state = new BlindState { beganAt = Time.time };
             CharacterCustomization custom = victim.GetComponentInChildren<CharacterCustomization>();
-            // A repeat blind on a live victim first puts back the earlier backup's face and eye
-            // flag. Otherwise the new backup would capture the passed-out eyes as the original
-            // face, and restore could never bring the real face back.
+            // A repeat blind on a live victim first puts back the earlier backup's face, eye flag
+            // and movement modifier. Otherwise the new backup would capture the passed-out eyes
+            // and the zeroed modifier, and restore could never bring them back.
             if (_blinds.TryGetValue(victim, out BlindState previous))
             {
                 RestoreFaceTextures(previous.faceBackup);
                 if (custom != null)
                 {
                     custom.forcePresetEyes = previous.forcePrev;
+                }
+                if (previous.mv != null)
+                {
+                    previous.mv.movementModifier = previous.moveModPrev;
                 }
                 Log.LogInfo("BeginBlind поверх живого эффекта на '" + victim.name + "': прежнее лицо возвращено перед новым бэкапом.");
             }

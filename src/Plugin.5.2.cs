@@ -286,9 +286,8 @@ namespace SunMirror
                 // Offset 6 cm along the normal to keep the quad out of the surface and avoid
                 // z-fighting.
                 _spotQuad.transform.position = point + normal * 0.060f;
-                // A Unity quad faces along its local forward, so forward is turned onto the
-                // surface normal.
-                _spotQuad.transform.rotation = Quaternion.FromToRotation(Vector3.forward, normal);
+                // A Unity quad shows its local -Z side, so forward is turned into the surface.
+                _spotQuad.transform.rotation = Quaternion.FromToRotation(Vector3.forward, -normal);
                 _spotQuad.transform.localScale = new Vector3(size, size, 1f);
                 MeshRenderer mr = _spotQuad.GetComponent<MeshRenderer>();
                 if (!_spotQuad.activeSelf) _spotQuad.SetActive(true);
@@ -446,8 +445,9 @@ namespace SunMirror
                 m.SetFloat("_Surface", 1f);
                 m.SetFloat("_Blend", 2f);
                 m.SetFloat("_ZWrite", 0f);
-                // One/One blending adds the spot colour on top of the scene.
-                m.SetFloat("_SrcBlend", 1f);
+                // SrcAlpha/One blending adds the spot colour, shaped by its alpha, on top of the
+                // scene.
+                m.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
                 m.SetFloat("_DstBlend", 1f);
                 m.SetFloat("_AlphaClip", 0f);
                 m.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");

@@ -36,10 +36,8 @@ public partial class Plugin
         }
 
         var kb = Keyboard.current;
-        // Returning here skips every step below, including the glare fade and reskin scan, on
-        // frames with no keyboard device.
-        if (kb == null) return;
-        if (_debugKeys.Value) HandleDebugKeys(kb);
+        // Only the debug keys need a keyboard device.
+        if (kb != null && _debugKeys.Value) HandleDebugKeys(kb);
 
         UpdateTestRig();
         UpdateReflectionProbe();

@@ -26,9 +26,9 @@ namespace SunMirror
                 m.SetFloat("_Surface", 1f);
                 m.SetFloat("_Blend", 2f);
                 m.SetFloat("_ZWrite", 0f);
-                // SrcBlend and DstBlend both 1 make the blend One/One, so the spot adds light to
-                // what is behind it and never darkens it.
-                m.SetFloat("_SrcBlend", 1f);
+                // SrcAlpha/One adds the spot's light, weighted by the round mask's alpha, to what
+                // is behind it and never darkens it.
+                m.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
                 m.SetFloat("_DstBlend", 1f);
                 m.SetFloat("_AlphaClip", 0f);
                 m.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");

@@ -42,6 +42,9 @@ namespace SunMirror.Tests
             Assert.True(sprite.activeSelf && light.activeSelf);
             Assert.Equal(0.5f + 4.85f * 0.009f, sprite.transform.localScale.x, 3);
             Assert.True(Vector3.Distance(sprite.transform.position, new Vector3(0f, 1.6f, 4.85f)) < 0.1f);
+            // A quad shows its -Z side: that side faces the player, and the additive blend weighs the round mask's alpha.
+            Assert.True(Vector3.Dot(-sprite.transform.forward, h.World.Camera.transform.position - sprite.transform.position) > 0f);
+            Assert.Equal((float)UnityEngine.Rendering.BlendMode.SrcAlpha, sprite.GetComponent<Renderer>().sharedMaterial.GetFloat("_SrcBlend"));
             Assert.True(h.Logged("Попадание по 'Teammate': коллайдер головы → в глаза, слепим."));
             Assert.True(h.Logged("[game] 'Teammate' plays emote 'A_Scout_Emote_Defeat'."));
             Assert.True(h.Logged("[SEND] RPC -> 'Teammate' viewID=1002 от 1001"));
