@@ -289,6 +289,12 @@ public partial class Plugin : BaseUnityPlugin {
             return;
         }
         ApplyDiscTilt();
+        // Only the clone in the local player's hands is shifted: the game puts a held item back
+        // every frame, while one lying in the world would sink a little further each frame.
+        Character me = Character.localCharacter;
+        if (me == null || me.data == null || me.data.currentItem == null || me.data.currentItem.gameObject != _cloneGo) {
+            return;
+        }
         Transform camT = cam.transform;
         Vector3 move = -camT.up * _viewLowerY.Value
                      + camT.forward * _viewFwd.Value;

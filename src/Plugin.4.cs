@@ -663,6 +663,12 @@ namespace SunMirror
                 if (victim == null)
                 {
                     _blinds.Remove(victim);
+                    // No RestoreBlind runs for it, so the view is unlocked here unless the
+                    // current local character is still blinded.
+                    if (Character.localCharacter == null || !_blinds.ContainsKey(Character.localCharacter))
+                    {
+                        _lockLook = false;
+                    }
                     continue;
                 }
                 // An earlier step in this same tick may already have removed the entry.

@@ -95,8 +95,14 @@ namespace SunMirror
             foreach (var ch in scratch)
             {
                 // A destroyed Unity object compares equal to null but still works as a dictionary
-                // key, so its entry is removed here without running the restore path.
-                if (ch == null) { _blinds.Remove(ch); continue; }
+                // key, so its entry is removed here without running the restore path; the view is
+                // unlocked unless the current local character is still blinded.
+                if (ch == null)
+                {
+                    _blinds.Remove(ch);
+                    if (Character.localCharacter == null || !_blinds.ContainsKey(Character.localCharacter)) _lockLook = false;
+                    continue;
+                }
                 if (!_blinds.TryGetValue(ch, out var st)) continue;
 
                 bool expired = Time.time >= st.until;

@@ -354,6 +354,10 @@ public partial class Plugin
         if (_cloneGo == null) return;
 
         ApplyDiscTilt();
+        // Only the clone in the local player's hands is shifted: the game puts a held item back
+        // every frame, while one lying in the world would sink a little further each frame.
+        Character me = Character.localCharacter;
+        if (me == null || me.data == null || me.data.currentItem == null || me.data.currentItem.gameObject != _cloneGo) return;
         var ct = cam.transform;
         Vector3 shift = -ct.up * _viewLowerY.Value + ct.forward * _viewFwd.Value;
         if (shift.sqrMagnitude < 1e-08f) return;

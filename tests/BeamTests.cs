@@ -188,6 +188,20 @@ namespace SunMirror.Tests
         }
 
         [Fact]
+        public void A_blinded_player_whose_character_goes_away_gets_the_view_back()
+        {
+            using var h = new Harness().Load();
+            h.Frames(2);
+            h.World.Player.photonView.RPC("RPCA_SunMirrorBlind", RpcTarget.All, 0.4f, 1002);
+            h.Frames(2);
+            Object.Destroy(h.World.Player.gameObject);   // a scene change takes the character mid-blind
+            h.Frames(2);
+            h.World.Camera.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
+            h.Frames(1);
+            Assert.True(h.World.Camera.transform.forward.x > 0.99f);
+        }
+
+        [Fact]
         public void The_signal_shows_at_the_hand_for_a_camera_in_front_of_the_mirror_with_the_glint_flashing()
         {
             using var h = new Harness(true, "Debug/DebugKeys = true").Load();

@@ -66,7 +66,9 @@ namespace SunMirror.Tests
             Assert.False(h.Logged("MIRROR: "));
 
             h.World.Player.data.currentItem = null;   // the disc is out of the hand but still in the world
+            Vector3 dropped = Find("Frisbee(Clone)").transform.position;
             h.Seconds(0.6f);
+            Assert.True(Vector3.Distance(dropped, Find("Frisbee(Clone)").transform.position) < 1e-4f);   // no view shift sinks it
             before = cam.renderCount;
             h.Frames(30);
             Assert.Equal(before, cam.renderCount);
