@@ -39,11 +39,11 @@ internal sealed class Billboard : MonoBehaviour
         if (Vector3.Dot(n, center - eye) < 0f) n = -n;
 
         // Positive when the camera is on the side the normal points to.
-        float behindGlass = Vector3.Dot(cam.transform.position - center, n);
+        float cameraInFront = Vector3.Dot(cam.transform.position - center, n);
 
         bool maskHide = Plugin.Instance != null && Plugin.Instance.DebugLayerHidesGlint;
 
-        bool show = allowed && !maskHide && behindGlass > 0f;
+        bool show = allowed && !maskHide && cameraInFront > 0f;
 
         // Assigns enabled only when it differs, so an unchanged state is not written every frame.
         if (_r != null && _r.enabled != show) _r.enabled = show;

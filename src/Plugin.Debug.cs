@@ -430,29 +430,28 @@ namespace SunMirror
         private void ProbeNetwork()
         {
             BotSpawner[] spawners = UnityEngine.Object.FindObjectsByType<BotSpawner>(FindObjectsSortMode.None);
-            // Despite the name, this holds every Character in the scene, players included.
-            Character[] bots = UnityEngine.Object.FindObjectsByType<Character>(FindObjectsSortMode.None);
+            Character[] characters = UnityEngine.Object.FindObjectsByType<Character>(FindObjectsSortMode.None);
             Log.LogWarning("[NET] BotSpawner в сцене: " + spawners.Length + "; "
                 + "botPrefab задан: " + (spawners.Length > 0 && spawners[0].botPrefab != null));
-            Log.LogWarning("[NET] Character в сцене: " + bots.Length);
-            foreach (Character c in bots)
+            Log.LogWarning("[NET] Character в сцене: " + characters.Length);
+            foreach (Character c in characters)
                 Log.LogWarning("[NET]   '" + c.name + "' isBot=" + c.isBot + " IsLocal=" + c.IsLocal + " "
                     + "viewID=" + (c.photonView != null ? c.photonView.ViewID : -1));
             Log.LogWarning("[NET] PhotonNetwork: InRoom=" + PhotonNetwork.InRoom + " "
                 + "IsMaster=" + PhotonNetwork.IsMasterClient + " Offline=" + PhotonNetwork.OfflineMode + " "
                 + "игроков=" + (PhotonNetwork.CurrentRoom != null ? PhotonNetwork.CurrentRoom.PlayerCount : 0));
             // считаем наши компоненты в сцене, чтобы заметить лишние копии
-            int bridges = 0, wards = 0;
+            int netReceivers = 0, dummies = 0;
             // Inactive objects are included so disabled copies are counted too. Types are matched
             // by class name string.
             foreach (MonoBehaviour m in UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsInactive.Include, FindObjectsSortMode.None))
             {
                 if (m == null) continue;
                 string n = m.GetType().Name;
-                if (n == "SunMirrorNet") bridges++;
-                else if (n == "SunMirrorDummy") wards++;
+                if (n == "SunMirrorNet") netReceivers++;
+                else if (n == "SunMirrorDummy") dummies++;
             }
-            Log.LogWarning("[NET] наших компонентов в сцене: SunMirrorNet=" + bridges + ", SunMirrorDummy=" + wards
+            Log.LogWarning("[NET] наших компонентов в сцене: SunMirrorNet=" + netReceivers + ", SunMirrorDummy=" + dummies
                 + " (персонажей " + Character.AllCharacters.Count + " — больше одного на персонажа это мусор)");
             // The averages cover the frames since the last probe, and the counters are reset
             // afterwards. The frames check also prevents dividing by zero.

@@ -51,11 +51,11 @@ public partial class Plugin : BaseUnityPlugin
         // With no valid source or no main camera the factor stays at full strength rather than
         // hiding the glare.
         if (!_glareSourceValid || (UnityEngine.Object)cam == (UnityEngine.Object)null) return 1f;
-        Vector3 toCam = _glareSourcePos - cam.transform.position;
+        Vector3 toSource = _glareSourcePos - cam.transform.position;
         // A source at the camera position has no usable direction, so normalizing would be
         // meaningless; treat it as looked at directly.
-        if (toCam.sqrMagnitude < 1e-6f) return 1f;
-        float dot = Vector3.Dot(cam.transform.forward, toCam.normalized);
+        if (toSource.sqrMagnitude < 1e-6f) return 1f;
+        float dot = Vector3.Dot(cam.transform.forward, toSource.normalized);
         return Mathf.Clamp01(Mathf.InverseLerp(0.8f, 0.96f, dot));
     }
 

@@ -128,7 +128,7 @@ namespace SunMirror
             Vector3 anchor = HandAnchor(me);
             _signal.transform.position = anchor;
             Camera aCam = ActiveCamera();
-            Vector3 toCam = aCam != null ? aCam.transform.position
+            Vector3 camPos = aCam != null ? aCam.transform.position
                 : (main != null ? main.transform.position : anchor - Vector3.forward);
 
             // Behind-mirror guard: hide when the camera is behind the aim direction.
@@ -137,7 +137,7 @@ namespace SunMirror
                 Vector3 toAim = aimPoint.Value - anchor;
                 // A dot product of zero or less means the camera is not on the side the mirror
                 // aims at, so the signal is hidden rather than drawn back to front.
-                if (toAim.sqrMagnitude > 0.0001f && Vector3.Dot(toCam - anchor, toAim.normalized) <= 0f)
+                if (toAim.sqrMagnitude > 0.0001f && Vector3.Dot(camPos - anchor, toAim.normalized) <= 0f)
                 {
                     HideSignal();
                     return;
@@ -146,10 +146,10 @@ namespace SunMirror
 
             // The quad's visible side faces -Z, so pointing +Z away from the camera turns the face
             // toward it.
-            _signal.transform.rotation = Quaternion.LookRotation(anchor - toCam);
+            _signal.transform.rotation = Quaternion.LookRotation(anchor - camPos);
             float pulse = FlashPulse(0f);
             // Grow with camera distance so the signal stays readable at range.
-            float dist = Vector3.Distance(anchor, toCam);
+            float dist = Vector3.Distance(anchor, camPos);
             // With grow 0.05 at 20 m, the size is 0.6 + 1.0 = 1.6, capped at _signalMax, then
             // pulsed.
             float s = Mathf.Clamp(0.6f + dist * _signalGrow.Value, 0.6f, _signalMax.Value)
