@@ -649,7 +649,7 @@ namespace SunMirror
             System.Random rng = new System.Random(20261023);
             float[] sparkleStarts = { 0f, 0.07f, 0.15f, 0.24f };
             float[] sparkleFreqs = { 2600f, 3300f, 2000f, 3900f };
-            const float twoPi = 6.2831855f;
+            const float twoPi = Mathf.PI * 2f;
 
             for (int i = 0; i < count; i++)
             {
@@ -660,7 +660,7 @@ namespace SunMirror
                 {
                     case "shing":
                     {
-                        float freq = 900f * Mathf.Pow(4.2222223f, progress);
+                        float freq = 900f * Mathf.Pow(3800f / 900f, progress);
                         float env = Mathf.Exp(-progress * 9f);
                         sample = (Mathf.Sin(twoPi * freq * t) + 0.3f * Mathf.Sin(2f * twoPi * freq * t)) * env;
                         break;
@@ -681,12 +681,12 @@ namespace SunMirror
                     case "bell":
                     {
                         float env = Mathf.Exp(-progress * 5f);
-                        sample = (Mathf.Sin(11058.406f * t) + 0.5f * Mathf.Sin(30521.201f * t) + 0.25f * Mathf.Sin(59715.395f * t)) * env * 0.6f;
+                        sample = (Mathf.Sin(Mathf.PI * 2f * 1760f * t) + 0.5f * Mathf.Sin(Mathf.PI * 2f * 1760f * 2.76f * t) + 0.25f * Mathf.Sin(Mathf.PI * 2f * 1760f * 5.4f * t)) * env * 0.6f;
                         break;
                     }
                     case "wobble":
                     {
-                        float freq = 620f * (1f + 0.25f * Mathf.Sin(69.11504f * t));
+                        float freq = 620f * (1f + 0.25f * Mathf.Sin(Mathf.PI * 2f * 11f * t));
                         float env = Mathf.Sin(Mathf.PI * progress);
                         sample = Mathf.Sin(twoPi * freq * t) * env * 0.8f;
                         break;
@@ -694,7 +694,7 @@ namespace SunMirror
                     case "zap":
                     {
                         float noise = (float)(rng.NextDouble() * 2d - 1d);
-                        float freq = 2200f * Mathf.Pow(0.13636364f, progress);
+                        float freq = 2200f * Mathf.Pow(300f / 2200f, progress);
                         float env = Mathf.Exp(-progress * 25f);
                         sample = (noise * 0.5f + Mathf.Sin(twoPi * freq * t)) * env;
                         break;
@@ -702,7 +702,7 @@ namespace SunMirror
                     case "hum":
                     {
                         float env = Mathf.Sin(Mathf.PI * progress);
-                        sample = (Mathf.Sin(1068.1415f * t) + 0.4f * Mathf.Sin(2136.283f * t)) * env * 0.7f;
+                        sample = (Mathf.Sin(Mathf.PI * 2f * 170f * t) + 0.4f * Mathf.Sin(Mathf.PI * 2f * 340f * t)) * env * 0.7f;
                         break;
                     }
                 }

@@ -300,11 +300,10 @@ namespace SunMirror
                 {
                     case "shing":
                     {
-                        // The pitch rises from 900 Hz at k = 0 to about 3800 Hz (900 × 4.222) at
-                        // the end.
-                        float hz = 900f * Mathf.Pow(4.2222223f, k);
+                        // The pitch rises from 900 Hz at k = 0 to 3800 Hz at the end.
+                        float hz = 900f * Mathf.Pow(3800f / 900f, k);
                         float env = Mathf.Exp(-k * 9f);
-                        s = (Mathf.Sin(6.2831855f * hz * t) + 0.3f * Mathf.Sin(12.566371f * hz * t)) * env;
+                        s = (Mathf.Sin(Mathf.PI * 2f * hz * t) + 0.3f * Mathf.Sin(Mathf.PI * 4f * hz * t)) * env;
                         break;
                     }
                     case "sparkle":
@@ -317,7 +316,7 @@ namespace SunMirror
                                 // Each ping decays as exp(-40·dt), falling to about 37% after 25
                                 // ms. Overlapping pings can sum past 1, hence the 0.7 scale and
                                 // the final clamp.
-                                s += Mathf.Sin(6.2831855f * sparkleHz[j] * dt) * Mathf.Exp(-dt * 40f);
+                                s += Mathf.Sin(Mathf.PI * 2f * sparkleHz[j] * dt) * Mathf.Exp(-dt * 40f);
                             }
                         }
                         s *= 0.7f;
@@ -326,31 +325,31 @@ namespace SunMirror
                     case "bell":
                     {
                         float env = Mathf.Exp(-k * 5f);
-                        s = (Mathf.Sin(11058.406f * t) + 0.5f * Mathf.Sin(30521.201f * t) + 0.25f * Mathf.Sin(59715.395f * t)) * env * 0.6f;
+                        s = (Mathf.Sin(Mathf.PI * 2f * 1760f * t) + 0.5f * Mathf.Sin(Mathf.PI * 2f * 1760f * 2.76f * t) + 0.25f * Mathf.Sin(Mathf.PI * 2f * 1760f * 5.4f * t)) * env * 0.6f;
                         break;
                     }
                     case "wobble":
                     {
                         // The pitch swings 25% around 620 Hz, from 465 to 775 Hz, and sin(πk)
                         // makes it swell and fade to zero at both ends.
-                        float hz = 620f * (1f + 0.25f * Mathf.Sin(69.11504f * t));
-                        float env = Mathf.Sin(3.1415927f * k);
-                        s = Mathf.Sin(6.2831855f * hz * t) * env * 0.8f;
+                        float hz = 620f * (1f + 0.25f * Mathf.Sin(Mathf.PI * 2f * 11f * t));
+                        float env = Mathf.Sin(Mathf.PI * k);
+                        s = Mathf.Sin(Mathf.PI * 2f * hz * t) * env * 0.8f;
                         break;
                     }
                     case "zap":
                     {
                         float n = (float)(noise.NextDouble() * 2d - 1d);
-                        // The pitch falls from 2200 Hz to about 300 Hz (2200 × 0.136) by the end.
-                        float hz = 2200f * Mathf.Pow(0.13636364f, k);
+                        // The pitch falls from 2200 Hz to 300 Hz by the end.
+                        float hz = 2200f * Mathf.Pow(300f / 2200f, k);
                         float env = Mathf.Exp(-k * 25f);
-                        s = (n * 0.5f + Mathf.Sin(6.2831855f * hz * t)) * env;
+                        s = (n * 0.5f + Mathf.Sin(Mathf.PI * 2f * hz * t)) * env;
                         break;
                     }
                     case "hum":
                     {
-                        float env = Mathf.Sin(3.1415927f * k);
-                        s = (Mathf.Sin(1068.1415f * t) + 0.4f * Mathf.Sin(2136.283f * t)) * env * 0.7f;
+                        float env = Mathf.Sin(Mathf.PI * k);
+                        s = (Mathf.Sin(Mathf.PI * 2f * 170f * t) + 0.4f * Mathf.Sin(Mathf.PI * 2f * 340f * t)) * env * 0.7f;
                         break;
                     }
                 }

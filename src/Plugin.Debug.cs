@@ -84,7 +84,7 @@ namespace SunMirror
         /// Only failed operations are logged. Successful responses are ignored to keep the log
         /// short.
         /// </summary>
-        private void OnPhotonOpResponse(ExitGames.Client.Photon.OperationResponse r)
+        private void OnPhotonOpResponse(OperationResponse r)
         {
             if (r.ReturnCode != ErrorCode.Ok)
                 Log.LogWarning("[PHOTON] операция " + r.OperationCode + ": отказ, код=" + r.ReturnCode + ", сообщение='" + r.DebugMessage + "'");
@@ -493,7 +493,7 @@ namespace SunMirror
             Character me = Character.localCharacter;
             if (me == null)
             {
-                Log.LogInfo($"SelfTest: no local character.");
+                Log.LogInfo("SelfTest: no local character.");
                 return;
             }
             LogEmotesOnce();
@@ -502,7 +502,7 @@ namespace SunMirror
             if (_useEmote.Value && !string.IsNullOrEmpty(_emoteName.Value))
                 PlayVictimEmote(me, _emoteName.Value);
             StartOrRefreshBlind(me, _stunDelay.Value);
-            Log.LogInfo($"SelfTest: blind on self (no fall).");
+            Log.LogInfo("SelfTest: blind on self (no fall).");
         }
 
         // Один раз печатает список доступных эмоций.

@@ -50,7 +50,7 @@ public partial class Plugin : BaseUnityPlugin
         Camera cam = Camera.main;
         // With no valid source or no main camera the factor stays at full strength rather than
         // hiding the glare.
-        if (!_glareSourceValid || (UnityEngine.Object)cam == (UnityEngine.Object)null) return 1f;
+        if (!_glareSourceValid || cam == null) return 1f;
         Vector3 toSource = _glareSourcePos - cam.transform.position;
         // A source at the camera position has no usable direction, so normalizing would be
         // meaningless; treat it as looked at directly.

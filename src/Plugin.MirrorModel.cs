@@ -17,7 +17,7 @@ namespace SunMirror
                 // When not held, the disc shows the idle chrome instead of the render texture. The
                 // inequality check makes this a one-time swap with one log line, not a write every
                 // frame.
-                if (_mirrorMat != null && _mirrorMat.HasProperty("_MainTex") && _mirrorMat.GetTexture("_MainTex") != (Texture)IdleTex())
+                if (_mirrorMat != null && _mirrorMat.HasProperty("_MainTex") && _mirrorMat.GetTexture("_MainTex") != IdleTex())
                 {
                     _mirrorMat.SetTexture("_MainTex", IdleTex());
                     if (_mirrorMat.HasProperty("_TextureSample0")) _mirrorMat.SetTexture("_TextureSample0", IdleTex());
@@ -26,7 +26,7 @@ namespace SunMirror
                 return;
             }
             if (_mirrorMat != null && _mirrorRT != null && _mirrorMat.HasProperty("_MainTex")
-                && _mirrorMat.GetTexture("_MainTex") != (Texture)_mirrorRT)
+                && _mirrorMat.GetTexture("_MainTex") != _mirrorRT)
             {
                 _mirrorMat.SetTexture("_MainTex", _mirrorRT);
                 if (_mirrorMat.HasProperty("_TextureSample0")) _mirrorMat.SetTexture("_TextureSample0", _mirrorRT);
@@ -186,7 +186,7 @@ namespace SunMirror
                 // Resolution is clamped to 32–256 and read only at creation. A changed setting
                 // applies only after the probe is switched off and on again.
                 _probe.resolution = Mathf.Clamp(_reflRes.Value, 32, 256);
-                _probe.cullingMask = int.MaxValue; // all layers except MirrorLayer (31)
+                _probe.cullingMask = ~(1 << MirrorLayer);
                 _probe.clearFlags = UnityEngine.Rendering.ReflectionProbeClearFlags.Skybox;
                 _probe.size = Vector3.one * 60f;
                 _probe.boxProjection = false;
@@ -468,13 +468,13 @@ namespace SunMirror
                     foreach (var m in r.sharedMaterials)
                     {
                         if (m == null || m.shader == null) continue;
-                    if (!m.HasProperty("_BaseMetallic") || !m.HasProperty("_BaseSmooth")) continue;
-                    float metallic = m.GetFloat("_BaseMetallic");
-                    float smooth = m.GetFloat("_BaseSmooth");
-                    // The score is metallic times smoothness, e.g. 1 × 0.8 = 0.8. Materials at
-                    // 0.05 or below are ignored.
-                    float score = metallic * smooth;
-                    if (score <= 0.05f) continue;
+                        if (!m.HasProperty("_BaseMetallic") || !m.HasProperty("_BaseSmooth")) continue;
+                        float metallic = m.GetFloat("_BaseMetallic");
+                        float smooth = m.GetFloat("_BaseSmooth");
+                        // The score is metallic times smoothness, e.g. 1 × 0.8 = 0.8. Materials at
+                        // 0.05 or below are ignored.
+                        float score = metallic * smooth;
+                        if (score <= 0.05f) continue;
                         // One entry per material name. A duplicate replaces it only with a
                         // strictly higher score, so on ties the first renderer seen stays.
                         if (!best.ContainsKey(m.name) || best[m.name].score < score)

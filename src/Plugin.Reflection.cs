@@ -319,7 +319,7 @@ public partial class Plugin
         if (signal && local != null)
         {
             // Self demo passes no spot, even when one exists.
-            Vector3? spot = (!_spotHasPos || selfDemo) ? (Vector3?)null : _spotPos;
+            Vector3? spot = (!_spotHasPos || selfDemo) ? null : _spotPos;
             ShowSignal(local, spot);
             // Self demo keeps refreshing the hit time so the glare stays up for its whole window.
             if (selfDemo) _lastLocalHitTime = Time.time;
@@ -628,8 +628,8 @@ public partial class Plugin
         _mirrorCam = go.AddComponent<Camera>();
         _mirrorCam.targetTexture = _mirrorRT;
         _mirrorCam.enabled = false; // рисуем вручную, когда надо
-        // Renders every layer.
-        _mirrorCam.cullingMask = int.MaxValue;
+        // Renders every layer but the plugin's own.
+        _mirrorCam.cullingMask = ~(1 << MirrorLayer);
         _mirrorCam.fieldOfView = 90f;
         _mirrorCam.nearClipPlane = 0.05f;
         _mirrorCam.farClipPlane = 45f;

@@ -118,7 +118,7 @@ namespace SunMirror
         }
 
         // Where my own mirror is aiming. Null while not reflecting.
-        internal Vector3? GlareAimPoint => _spotHasPos ? (Vector3?)_spotPos : null;
+        internal Vector3? GlareAimPoint => _spotHasPos ? _spotPos : null;
 
         // Signal sprite at the reflector's hand, facing the active camera.
         void ShowSignal(Character me, Vector3? aimPoint)
@@ -586,8 +586,7 @@ namespace SunMirror
                 _spotLight.type = LightType.Spot;
                 _spotLight.color = new Color(1f, 0.95f, 0.7f);
                 _spotLight.shadows = LightShadows.None;
-                // every layer except the last
-                _spotLight.cullingMask = int.MaxValue;
+                _spotLight.cullingMask = ~(1 << MirrorLayer);
                 _spotLightGo.SetActive(false);
                 UnityEngine.Object.DontDestroyOnLoad(_spotLightGo);
             }

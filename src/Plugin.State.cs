@@ -49,7 +49,7 @@ public partial class Plugin : BaseUnityPlugin
     }
 
     private Vector3 _glintBaseScale = Vector3.one;
-    private readonly System.Collections.Generic.List<(Item item, GameObject clone)> _reskins = new();
+    private readonly List<(Item item, GameObject clone)> _reskins = new();
     private float _lastLocalHitTime = -999f;
     private float _prefabDumpAt = -1f;
     private float _selfBlindAt = -1f;

@@ -29,7 +29,7 @@ namespace SunMirror
                 // SrcAlpha/One adds the spot's light, weighted by the round mask's alpha, to what
                 // is behind it and never darkens it.
                 m.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
-                m.SetFloat("_DstBlend", 1f);
+                m.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.One);
                 m.SetFloat("_AlphaClip", 0f);
                 m.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
                 m.DisableKeyword("_ALPHATEST_ON");
@@ -643,7 +643,7 @@ namespace SunMirror
                 anchor = srcRig.position;                       // здесь встал — здесь прибито
                 _rootAnchor[key] = anchor;
             }
-            else if ((srcRig.position - anchor).sqrMagnitude > 6.25f)
+            else if ((srcRig.position - anchor).sqrMagnitude > RootAnchorMax * RootAnchorMax)
             {
                 anchor = srcRig.position;                       // унесло далеко — новое место, без рывка
                 _rootAnchor[key] = anchor;
