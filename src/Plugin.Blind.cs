@@ -216,7 +216,7 @@ namespace SunMirror
             {
                 // With no local character the sound plays at the world origin.
                 picked.Play(local != null ? local.Center : Vector3.zero);
-                Log.LogWarning(string.Format("[звук {0}/{1}] '{2}'  ", _sfxPick + 1, _sfxCandidates.Count, name) + "(. — следующий, , — повторить; понравившийся номер скажи мне)");
+                Log.LogWarning($"[звук {_sfxPick + 1}/{_sfxCandidates.Count}] '{name}'  (. — следующий, , — повторить; понравившийся номер скажи мне)");
             }
             catch (Exception ex)
             {
@@ -484,7 +484,7 @@ namespace SunMirror
             }
             loadable.Sort();
             watch.Stop();
-            Log.LogWarning(string.Format("[G] === префабы: всего в ресурсах {0}, ", seen.Count) + string.Format("под фильтр '{0}' подошло {1}, ", _prefabFilter.Value, matched) + string.Format("из них создаются по имени {0} (за {1} мс) ===", loadable.Count, watch.ElapsedMilliseconds));
+            Log.LogWarning($"[G] === префабы: всего в ресурсах {seen.Count}, под фильтр '{_prefabFilter.Value}' подошло {matched}, из них создаются по имени {loadable.Count} (за {watch.ElapsedMilliseconds} мс) ===");
             foreach (string name in loadable)
             {
                 Log.LogInfo("  prefab='" + name + "'");
@@ -527,7 +527,7 @@ namespace SunMirror
                         string affliction = AfflictionName(aoe.hasAffliction ? aoe.affliction : null);
                         if (illegal.Length != 0 || affliction.Length != 0 || aoe.statusAmount != 0f)
                         {
-                            string line = "  AOE  prefab='" + go.name + "' illegalStatus='" + illegal + "' " + string.Format("status={0} amount={1:0.00} ", aoe.statusType, aoe.statusAmount) + string.Format("range={0:0.0}", aoe.range) + (affliction.Length > 0 ? " affliction=" + affliction : "");
+                            string line = $"  AOE  prefab='{go.name}' illegalStatus='{illegal}' status={aoe.statusType} amount={aoe.statusAmount:0.00} range={aoe.range:0.0}" + (affliction.Length > 0 ? " affliction=" + affliction : "");
                             lines.Add(line);
                             // Blind is flagged for illegalStatus "BLIND" in any case, or for an
                             // affliction name containing "Blind", which is case-sensitive.
@@ -563,7 +563,7 @@ namespace SunMirror
                         // Mass actions are found through the same Action_ApplyAffliction search
                         // and labelled MASS by a type test.
                         bool mass = action is Action_ApplyMassAffliction;
-                        string line = "  " + (mass ? "MASS" : "ITEM") + " prefab='" + go.name + "' affliction=" + (main.Length > 0 ? main : "-") + (extra.Count > 0 ? " extra=[" + string.Join(", ", extra.ToArray()) + "]" : "") + (mass ? "  <- есть сетевой TryAddAfflictionToLocalCharacter" : "");
+                        string line = "  " + (mass ? "MASS" : "ITEM") + " prefab='" + go.name + "' affliction=" + (main.Length > 0 ? main : "-") + (extra.Count > 0 ? " extra=[" + string.Join(", ", extra) + "]" : "") + (mass ? "  <- есть сетевой TryAddAfflictionToLocalCharacter" : "");
                         lines.Add(line);
                         if (main.Contains("Blind") || extra.Exists(n => n.Contains("Blind")))
                         {
@@ -578,7 +578,7 @@ namespace SunMirror
             }
             lines.Sort();
             watch.Stop();
-            Log.LogWarning(string.Format("[F1] === носители состояний: осмотрено {0} префабов, ", inspected) + string.Format("найдено {0} (за {1} мс) ===", lines.Count, watch.ElapsedMilliseconds));
+            Log.LogWarning($"[F1] === носители состояний: осмотрено {inspected} префабов, найдено {lines.Count} (за {watch.ElapsedMilliseconds} мс) ===");
             foreach (string line in lines)
             {
                 Log.LogInfo(line);
