@@ -19,7 +19,7 @@ public partial class Plugin : BaseUnityPlugin
     /// Also serves as the plugin GUID in the attribute above, so changing it makes the loader treat
     /// this as a different plugin.
     /// </summary>
-    public const string Id = "Valtelix.SunMirror";
+    public const string Id = PluginInfo.Guid;
 
     // keys
     ConfigEntry<Key> _equipKey, _useKey, _selfTestKey, _thirdPersonKey, _giveKey;
